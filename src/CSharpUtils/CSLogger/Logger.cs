@@ -87,6 +87,8 @@ namespace CSharpUtils.CSLogger {
 
         public void Debug(string text, [System.Runtime.CompilerServices.CallerMemberNameAttribute] string methodName = "",
             [System.Runtime.CompilerServices.CallerLineNumberAttribute] int LineNumber = 0) {
+
+            WriteFormattedLog(LogLevel.DEBUG, $"[{methodName}@{LineNumber}] {text}");
         }
 
         public void Error(string text, [System.Runtime.CompilerServices.CallerMemberNameAttribute] string methodName = "",

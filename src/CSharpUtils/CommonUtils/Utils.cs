@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -484,6 +485,18 @@ namespace CSharpUtils.CommonUtils
         }
         public static void SetUICultureBasedOnSystemLocale()
         {
+            try
+            {
+                // The UI culture of this thread and of every later thread follows the system's UI
+                // language, so resource lookups pick that language or fall back to the neutral one.
+                CultureInfo system_culture = CultureInfo.InstalledUICulture;
+                Thread.CurrentThread.CurrentUICulture = system_culture;
+                CultureInfo.DefaultThreadCurrentUICulture = system_culture;
+            }
+            catch (Exception e)
+            {
+                CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
+            }
         }
 
         public static bool RenameAppforUpdate(string path_of_app, string app_source_name, string app_dest_name, ILogger logger_handle = null)
