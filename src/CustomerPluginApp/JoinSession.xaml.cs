@@ -490,6 +490,8 @@ namespace CustomerPluginApp
 
         private void OnConnectApp_Exited(object sender, EventArgs e)
         {
+            // Exited is raised on a worker thread, so the inputs are cleared on the UI thread.
+            Dispatcher.Invoke(() => { ResetTextboxInputs(); });
         }
 
         /// <summary>

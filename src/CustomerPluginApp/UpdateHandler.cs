@@ -4,7 +4,6 @@ namespace CustomerPluginApp
     using CSharpUtils.CommonUtils;
     using CSharpUtils.ErrorHandler;
     using CSharpUtils.Globals;
-    using CSharpUtils.Interface;
     using CSharpUtils.JsonResponses;
     using CSharpUtils.RegUtils;
     using CSharpUtils.WebUtils;
@@ -253,7 +252,7 @@ namespace CustomerPluginApp
                     {
                         int HKLM_mode = (int)CSharpUtils.RegUtils.HKMODE.HKLM;
                         string pPath = @"SOFTWARE\WOW6432Node";
-                        string pkeyName = @"Evdeza Assist\LanlaRia";
+                        string pkeyName = @"Evdeza Assist\ZACustomerPluginApp";
                         flag = CRegUtils.RegCreateFolder((HKMODE)HKLM_mode, pPath, pkeyName, App.log);
                     }
                     if (flag == true)
