@@ -1,6 +1,5 @@
 namespace CustomerPluginApp.Properties
 {
-    using System.Globalization;
     using System.Resources;
 
     /// <summary>
@@ -22,36 +21,34 @@ namespace CustomerPluginApp.Properties
             }
         }
 
-        public static CultureInfo Culture { get; set; }
-
         public static string STR_CX_PLUGIN
         {
-            get { return ResourceManager.GetString("STR_CX_PLUGIN", Culture); }
+            get { return ResourceManager.GetString("STR_CX_PLUGIN"); }
         }
 
         public static string STR_EVDEZA_ASSIST
         {
-            get { return ResourceManager.GetString("STR_EVDEZA_ASSIST", Culture); }
+            get { return ResourceManager.GetString("STR_EVDEZA_ASSIST"); }
         }
 
         public static string STR_ENTER_SESSIONID
         {
-            get { return ResourceManager.GetString("STR_ENTER_SESSIONID", Culture); }
+            get { return ResourceManager.GetString("STR_ENTER_SESSIONID"); }
         }
 
         public static string STR_ENTER_YOUR_NAME
         {
-            get { return ResourceManager.GetString("STR_ENTER_YOUR_NAME", Culture); }
+            get { return ResourceManager.GetString("STR_ENTER_YOUR_NAME"); }
         }
 
         public static string STR_APP_IS_UPTO_DATE
         {
-            get { return ResourceManager.GetString("STR_APP_IS_UPTO_DATE", Culture); }
+            get { return ResourceManager.GetString("STR_APP_IS_UPTO_DATE"); }
         }
 
         public static string STR_APP_UPDATE_FAILED_MSG
         {
-            get { return ResourceManager.GetString("STR_APP_UPDATE_FAILED_MSG", Culture); }
+            get { return ResourceManager.GetString("STR_APP_UPDATE_FAILED_MSG"); }
         }
     }
 }
