@@ -53,10 +53,10 @@ namespace CSharpUtils.Tests
             Task server = AnswerOnce();
             int status = 0;
 
-            string res = CHTTPUtils.HttpGetReq(new Uri(url + "api"), new Dictionary<string, string> { { "k", "v" }, { "k2", "v2" } }, ref status);
+            string res = CHTTPUtils.HttpGetReq(new Uri(url + "api"), new Dictionary<string, string> { { "k", "v" }, { "k2", "a b&c=d#e" } }, ref status);
 
             await server;
-            Assert.Equal("GET /api?k=v&k2=v2|", res);
+            Assert.Equal("GET /api?k=v&k2=a%20b%26c%3Dd%23e|", res);
             Assert.Equal(200, status);
         }
 
@@ -86,6 +86,29 @@ namespace CSharpUtils.Tests
             await server;
             Assert.Equal("POST /action|{\"a\":1}", res);
             Assert.Equal(200, status);
+        }
+
+        [Fact]
+        public void PostUsesTls12WhenTheProcessDefaultIsOlder()
+        {
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => cert.GetCertHashString() == TlsResponder.Certificate.GetCertHashString();
+            try
+            {
+                using (TlsResponder tls_server = new TlsResponder())
+                {
+                    tls_server.Files["a"] = Encoding.ASCII.GetBytes("ok");
+                    int status = 0;
+
+                    Assert.Equal("ok", CHTTPUtils.HttpPostReq(new Uri("https://" + tls_server.Host + "/files/a"), "", ref status));
+                    Assert.Equal(200, status);
+                }
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = null;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            }
         }
 
         [Fact]

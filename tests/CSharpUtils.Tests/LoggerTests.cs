@@ -47,5 +47,24 @@ namespace CSharpUtils.Tests
             Assert.Contains("[ERROR]\t[M@5] e", text);
             Assert.Contains("[FATAL]\t[M@6] f", text);
         }
+
+        [Fact]
+        public void SetFileNameWithOnlyANameLogsInTheCurrentDirectory()
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            ILogger named_only = new Logger();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                named_only.SetFileName("named");
+                Assert.Equal(dir + "\\named.log", named_only.log_fle_path);
+                Assert.Contains("Product Name: Evdeza Assist", File.ReadAllText(named_only.log_fle_path));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+                File.Delete(named_only.log_fle_path);
+            }
+        }
     }
 }

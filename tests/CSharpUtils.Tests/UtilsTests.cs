@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using CSharpUtils.CommonUtils;
+using CSharpUtils.CSLogger;
 using CSharpUtils.ErrorHandler;
 using Xunit;
 
@@ -105,6 +107,19 @@ namespace CSharpUtils.Tests
             Assert.Equal(new[] { "CustomerPluginAppTemp.exe" }, Names());
             Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "CustomerPluginAppTemp.exe")));
             Assert.False(Utils.RenameAppforUpdate(dir, "CustomerPluginApp.exe", "Other.exe"));
+        }
+
+        [Fact]
+        public void DeleteServiceWithoutFolderLooksNextToTheProcess()
+        {
+            Logger logger = new Logger();
+            logger.SetFileName("service", dir);
+
+            Assert.False(Utils.DeleteService("ZAService.exe", null, logger));
+
+            string expected = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "ZAService.exe");
+            Assert.Contains("executablePath: " + expected, File.ReadAllText(logger.log_fle_path));
+            File.Delete(logger.log_fle_path);
         }
 
         [Fact]

@@ -31,6 +31,10 @@ namespace CSharpUtils.CSLogger {
 
         public void SetFileName(string Filename, string logFleDirectoryPath, bool append = true) {
             InitGlobalparamsForLog();
+            if (string.IsNullOrEmpty(logFleDirectoryPath)) {
+                // Only a file name was given, so the log goes to the current directory.
+                logFleDirectoryPath = Directory.GetCurrentDirectory();
+            }
             log_fle_path = logFleDirectoryPath + "\\" + Filename + FILE_EXT;
             Directory.CreateDirectory(logFleDirectoryPath);
             string file_created_msg = log_fle_path + " is created.";
@@ -141,7 +145,7 @@ namespace CSharpUtils.CSLogger {
 
             string prefix;
             string date = DateTime.Now.ToString(datetimeFormat);
-            string time = DateTime.Now.ToString("hh:mm:ss:ffff");
+            string time = DateTime.Now.ToString("HH:mm:ss:ffff");
             string p_id = Process.GetCurrentProcess().Id.ToString();
 
             switch (level) {

@@ -272,10 +272,10 @@ namespace CSharpUtils.CommonUtils
                 }
 
                 string executablepath = Process.GetCurrentProcess().MainModule.FileName;
-                // A single ping with a 4000 ms timeout acts as a delay of up to about four
-                // seconds. This lets the current process exit and release its executable before
-                // Del runs, because a running image cannot be deleted.
-                string batcmd = string.Format("ping 1.1.1.1 -n 1 -w {0} > Nul & Del \"{1}\"", (4000), (executablepath));
+                // Five pings of the local host, one second apart, act as a delay of about four
+                // seconds whatever the network. This lets the current process exit and release its
+                // executable before Del runs, because a running image cannot be deleted.
+                string batcmd = string.Format("ping 127.0.0.1 -n {0} > Nul & Del \"{1}\"", (5), (executablepath));
                 ProcessStartInfo Info = new ProcessStartInfo("cmd.exe", "/C " + batcmd);
                 Info.CreateNoWindow = true;
                 Info.UseShellExecute = false;
@@ -285,7 +285,7 @@ namespace CSharpUtils.CommonUtils
                 p = new Process() { StartInfo = Info };
                 // The process is not waited on. The caller is expected to exit right after this
                 // starts.
-                p.Start();
+                result = p.Start();
             }
             catch (Exception e)
             {
@@ -304,7 +304,7 @@ namespace CSharpUtils.CommonUtils
             try
             {
                 if (string.IsNullOrEmpty(working_dirc)){
-                    working_dirc = Process.GetCurrentProcess().ToString();
+                    working_dirc = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
                 }
 
                 string executablePath = Path.Combine(working_dirc, service_name);
@@ -655,6 +655,11 @@ namespace CSharpUtils.CommonUtils
                 }
                 else
                 {
+                    // A successful query with an empty name still returns a buffer to free.
+                    if (buffer != IntPtr.Zero)
+                    {
+                        WTSFreeMemory(buffer);
+                    }
                     if (logger_handle != null)
                     {
                         logger_handle.Error("Could not retrieve the currently signed-in user.");

@@ -21,7 +21,7 @@ namespace CSharpUtils.HTTPUtils
                 //Create an HTTP Web Request
                 var webRequest = new WebClient();
                 // The SecurityProtocol assignment below is process-wide. It also applies to
-                // HttpPostReq and to every later connection in the process.
+                // every later connection in the process.
                 webRequest.Headers[HttpRequestHeader.ContentType] = "application/json";
 
                 //Use TLS 1.2 standards
@@ -34,9 +34,9 @@ namespace CSharpUtils.HTTPUtils
                     {
                         if( req_data.Length > 0)
                             req_data += '&';
-                        // Keys and values are inserted as given. For example, {a:1, b:2} gives
-                        // "url?a=1&b=2", and null or empty data leaves a bare trailing "?".
-                        req_data += (kvp.Key + '=' + kvp.Value);
+                        // Keys and values are URL-encoded. For example, {a:1, b:"x y"} gives
+                        // "url?a=1&b=x%20y", and null or empty data leaves a bare trailing "?".
+                        req_data += (Uri.EscapeDataString(kvp.Key) + '=' + Uri.EscapeDataString(kvp.Value));
 
                     }
                 }
@@ -69,6 +69,9 @@ namespace CSharpUtils.HTTPUtils
                 //Create an HTTP Web Request
                 var webRequest = new WebClient();
                 webRequest.Headers[HttpRequestHeader.ContentType] = "application/json";
+
+                //Use TLS 1.2 standards
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 string req_data = json_data;
                 retmsg = webRequest.UploadString( webApiUrl, req_data);

@@ -219,9 +219,11 @@ namespace CSharpUtils.SchedulerUtils
             bool is_success = true;
             try
             {
-                if( TaskService.Instance.FindTask( task_name, true) != null)
+                Task task = TaskService.Instance.FindTask( task_name, true);
+                if( task != null)
                 {
-                    TaskService.Instance.RootFolder.DeleteTask( task_name);
+                    // The task may sit in a subfolder, so it is deleted from its own folder.
+                    task.Folder.DeleteTask( task.Name);
                     if( logger_handle != null)
                         logger_handle.Info("Scheduler task deleted", "DeleteSchedulerTask");
                 }
