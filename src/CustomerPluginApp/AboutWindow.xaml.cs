@@ -102,6 +102,7 @@ namespace CustomerPluginApp
             catch (Exception exc)
             {
                 ret = false;
+                update_status_value = UpdateHandler.UPDATE_STATUS.UPDATE_FAILED;
                 App.log.Fatal($"Exception occurred msg:{exc.Message} - exc:{exc.ToString()} - inn_exc:{(exc.InnerException != null ? exc.InnerException.ToString() : "NULL")}", "Check_for_update");
                 CSharpUtils.ErrorHandler.CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CSharpUtils.ErrorHandler.CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exc.GetType().ToString(), exc.Message, -1);
             }
@@ -152,6 +153,7 @@ namespace CustomerPluginApp
                     App.log.Trace("Close triggerred during update process. Force killing update thread", "OnClosing");
                     check_update_bgworker.CancelAsync();
                 }
+                base.OnClosing(e);
             }
             catch (Exception exc)
             {

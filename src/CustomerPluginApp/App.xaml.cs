@@ -209,7 +209,9 @@ namespace CustomerPluginApp
 					// Set before the update check so that every request from this process uses TLS
 					// 1.2.
 					System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-					dc = GetInfoFromRegistryBasedOnInstallerType("dc");
+					// A -dc argument on the command line takes the place of the registry value.
+					if (String.IsNullOrEmpty(dc))
+						dc = GetInfoFromRegistryBasedOnInstallerType("dc");
 					// An empty dc leaves webserver_name empty. Unless a case below matches, dc
 					// becomes the top-level domain, e.g. "eu" gives a host ending in ".eu".
 					if (!String.IsNullOrEmpty(dc))

@@ -441,14 +441,14 @@ namespace CustomerPluginApp
             string customer_name = "";
 
             // Both fields are checked before anything returns, so both warnings can show at once.
-            // Placeholder text counts as empty.
-            if ((SessionIDTxtBox.Text.ToString()).Length >= 9 && (SessionIDTxtBox.Text.ToString()).CompareTo(Properties.Resources.STR_ENTER_SESSIONID) != 0)
+            // Placeholder text counts as empty. The dashes the box inserts are not counted.
+            if ((SessionIDTxtBox.Text.ToString()).Replace("-", "").Length >= 9 && (SessionIDTxtBox.Text.ToString()).CompareTo(Properties.Resources.STR_ENTER_SESSIONID) != 0)
             {
                 current_sessionid = SessionIDTxtBox.Text.ToString();
             }
             else
             {
-                //case2: sessionid is < 9 chars || does not have a proper sessionid
+                //case2: sessionid is < 9 digits || does not have a proper sessionid
 
                 this.SessionidWarning.Visibility = System.Windows.Visibility.Visible;
             }
@@ -462,7 +462,9 @@ namespace CustomerPluginApp
                 this.CxNameWarning.Visibility = System.Windows.Visibility.Visible;
             }
 
-            if (!string.IsNullOrEmpty(current_sessionid) && !string.IsNullOrEmpty(customer_name))
+            // Enter still reaches the text boxes under the overlay, so no second join starts while
+            // one is running.
+            if (!string.IsNullOrEmpty(current_sessionid) && !string.IsNullOrEmpty(customer_name) && connect_launch_bgworker?.IsBusy != true)
             {
                 // The overlay spans both rows and has a background, so it takes mouse input over
                 // the form until RunWorkerCompleted hides it.

@@ -34,13 +34,14 @@ namespace CustomerPluginApp
 			{
 				App.log.Trace(string.Format("UnInstall Application"), "UnInstallApplication");
 
-				// Order matters: the update task goes first, then plugin files and keys, then
-				// remote support files, and self-deletion is scheduled last.
+				// Order matters: the update task goes first, then remote support files, whose
+				// clean-up runs Connect from the plugin's folder, then plugin files and keys, and
+				// self-deletion is scheduled last.
 				SchedulerUtils.TaskScheduler.DeleteSchedulerTask("CustomerPluginUpdate", App.log);
 				
-				DeleteCustomerPluginEntriesBasedOnInstaller();
-				
 				DeleteRemoteSupportFilesBasedOnConfigurations();
+				
+				DeleteCustomerPluginEntriesBasedOnInstaller();
 
 				CommonUtils.Utils.ScheduleDeletionForSelf(App.log);
 			}
@@ -72,6 +73,8 @@ namespace CustomerPluginApp
 					if ((proc?.Id != currentProcessId) && (SignatureUtils.CheckSubjectNameOfSignature(proc.MainModule.FileName, App.log)))
 					{
 						proc?.Kill();
+						// Kill returns before the process has ended, and its files stay locked until then.
+						proc?.WaitForExit();
 					}
 				}
 			}

@@ -150,6 +150,7 @@ namespace CustomerPluginApp
             }
             catch (Exception exc)
             {
+                ret = UPDATE_STATUS.UPDATE_FAILED;
                 App.log.Fatal($"Exception occurred msg:{exc.Message} - exc:{exc.ToString()} - inn_exc:{(exc.InnerException != null ? exc.InnerException.ToString() : "NULL")}", "Check_and_update");
                 CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exc.GetType().ToString(), exc.Message, -1);
             }
