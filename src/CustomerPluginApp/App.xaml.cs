@@ -161,9 +161,8 @@ namespace CustomerPluginApp
 					installer_type = INSTALLER_TYPE.MSI;
 				else
 				{
-					HKMODE hmode = HKMODE.HKCU_ENV;
 					string update_exe_path = Utils.GetCurrentSID(log) + "\\" + Globals.CXP_UNINSTALL_EXE;
-					if (CRegUtils.RegCheckPathExists(hmode, update_exe_path, log))
+					if (CRegUtils.RegCheckPathExists(HKMODE.HKU, update_exe_path, log))
 						installer_type = INSTALLER_TYPE.EXE;
 				}
 			}
@@ -312,9 +311,8 @@ namespace CustomerPluginApp
 			{
 				if (installer_type == INSTALLER_TYPE.EXE)
 				{
-					HKMODE hmode = HKMODE.HKCU_ENV;
 					string cxinfo_exe_path = Utils.GetCurrentSID(log) + "\\" + Globals.CXP_INFO_EXE;
-					rt_value = CRegUtils.RegReadKey(hmode, cxinfo_exe_path, key, log);
+					rt_value = CRegUtils.RegReadKey(HKMODE.HKU, cxinfo_exe_path, key, log);
 				}
 				else if (installer_type == INSTALLER_TYPE.MSI)
 				{

@@ -222,9 +222,8 @@ namespace CustomerPluginApp
                 }
                 else if (App.installer_type == App.INSTALLER_TYPE.EXE)
                 {
-                    int RegMode = (int)HKMODE.HKU;
-                    string PWSID = Utils.GetCurrentSID(App.log) + @"\" + Globals.CXP_INFO_EXE;
-                    last_update_time = CRegUtils.RegReadKey((HKMODE)RegMode, PWSID, Globals.LAST_UPDATE_CONTACT_TIME, App.log);
+                    string cxinfo_exe_path = Utils.GetCurrentSID(App.log) + @"\" + Globals.CXP_INFO_EXE;
+                    last_update_time = CRegUtils.RegReadKey(HKMODE.HKU, cxinfo_exe_path, Globals.LAST_UPDATE_CONTACT_TIME, App.log);
                 }
 
                 if (!string.IsNullOrEmpty(last_update_time))
@@ -251,39 +250,34 @@ namespace CustomerPluginApp
                 {
                     if (CRegUtils.RegCheckPathExists(HKMODE.HKLM, Globals.CXP_INFO_MSI, App.log) == false)
                     {
-                        int HKLM_mode = (int)CSharpUtils.RegUtils.HKMODE.HKLM;
                         string pPath = @"SOFTWARE\WOW6432Node";
                         string pkeyName = @"Evdeza Assist\ZACustomerPluginApp";
-                        flag = CRegUtils.RegCreateFolder((HKMODE)HKLM_mode, pPath, pkeyName, App.log);
+                        flag = CRegUtils.RegCreateFolder(HKMODE.HKLM, pPath, pkeyName, App.log);
                     }
                     if (flag == true)
                     {
-                        int HKLM_mode = (int)CSharpUtils.RegUtils.HKMODE.HKLM;
                         string pPath = Globals.CXP_INFO_MSI;
                         string pkeyName = Globals.LAST_UPDATE_CONTACT_TIME;
                         string pvalue = current_time_in_ms.ToString();
-                        flag = CRegUtils.RegCreateKey((HKMODE)HKLM_mode, pPath, pkeyName, pvalue, App.log);
+                        flag = CRegUtils.RegCreateKey(HKMODE.HKLM, pPath, pkeyName, pvalue, App.log);
                     }
                 }
                 else if (App.installer_type == App.INSTALLER_TYPE.EXE)
                 {
-                    int HKCU_mode = (int)CSharpUtils.RegUtils.HKMODE.HKU;
                     string pPath = Utils.GetCurrentSID(App.log) + @"\" + Globals.CXP_INFO_EXE;
 
-                    if (CRegUtils.RegCheckPathExists((HKMODE)HKCU_mode, pPath, App.log) == false)
+                    if (CRegUtils.RegCheckPathExists(HKMODE.HKU, pPath, App.log) == false)
                     {
-                        int HKU_mode = (int)CSharpUtils.RegUtils.HKMODE.HKU;
                         pPath = Utils.GetCurrentSID(App.log) + @"\Software";
                         string pkeyName = @"Evdeza Assist\CXPluginExeInstaller"; //NO i18N
-                        flag = CRegUtils.RegCreateFolder((HKMODE)HKU_mode, pPath, pkeyName, App.log);
+                        flag = CRegUtils.RegCreateFolder(HKMODE.HKU, pPath, pkeyName, App.log);
                     }
                     if (flag == true)
                     {
-                        int HKU_mode = (int)CSharpUtils.RegUtils.HKMODE.HKU;
                         pPath = Utils.GetCurrentSID(App.log) + @"\" + Globals.CXP_INFO_EXE;
                         string pkeyName = Globals.LAST_UPDATE_CONTACT_TIME;
                         string pvalue = current_time_in_ms.ToString();
-                        flag = CRegUtils.RegCreateKey((HKMODE)HKU_mode, pPath, pkeyName, pvalue, App.log);
+                        flag = CRegUtils.RegCreateKey(HKMODE.HKU, pPath, pkeyName, pvalue, App.log);
                     }
                 }
             }

@@ -15,8 +15,6 @@ namespace CSharpUtils.Tests
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(root, false);
-            Registry.Users.DeleteSubKeyTree("CSharpUtilsTests", false);
-            Registry.LocalMachine.DeleteSubKeyTree(root, false);
         }
 
         [Fact]
@@ -62,19 +60,6 @@ namespace CSharpUtils.Tests
 
             Assert.False(CRegUtils.RegDelKey(HKMODE.HKCU, root, "absent"));
             Assert.Equal(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, handler.GetErrorType());
-        }
-
-        [Fact]
-        public void LongNamesOpenTheSameHivesAsShortOnes()
-        {
-            // SID paths such as "<sid>\SOFTWARE\..." are read under HKEY_USERS through each name.
-            Registry.Users.CreateSubKey(@"CSharpUtilsTests\Sid").Dispose();
-            Registry.LocalMachine.CreateSubKey(root).Dispose();
-
-            Assert.True(CRegUtils.RegCheckPathExists(HKMODE.HKEY_USERS, @"CSharpUtilsTests\Sid"));
-            Assert.True(CRegUtils.RegCheckPathExists(HKMODE.HKCU_ENV, @"CSharpUtilsTests\Sid"));
-            Assert.True(CRegUtils.RegCheckPathExists(HKMODE.HKEY_LOCALMACHINE, root));
-            Assert.Equal(3, (int)HKMODE.HKU);
         }
     }
 }

@@ -64,13 +64,12 @@ namespace CSharpUtils.CommonUtils
             try
             {
                 //check the registry key HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdeza Assist 
-                int hostid = (int)(HKMODE.HKEY_USERS);
                 // The uninstall entry is per user. HKEY_USERS plus the session user's SID is used
                 // instead of HKCU, because HKCU follows the account this process runs as, which
                 // under SYSTEM is not the signed-in user. If the SID lookup fails it yields an
                 // empty string and this path starts with a backslash.
                 string path = GetCurrentSID(logger_handle) + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdeza Assist";
-                result = CRegUtils.RegCheckPathExists((HKMODE)hostid, in path, logger_handle);
+                result = CRegUtils.RegCheckPathExists(HKMODE.HKU, in path, logger_handle);
             }
             catch (Exception e)
             {
@@ -233,23 +232,20 @@ namespace CSharpUtils.CommonUtils
             try
             {
                 //Remote Support
-                int hostid = (int)(HKMODE.HKEY_USERS);
                 string path = GetCurrentSID(logger_handle) + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdeza Assist";
-                CRegUtils.RegDelSubKeyTree((HKMODE)hostid, in path, logger_handle);
+                CRegUtils.RegDelSubKeyTree(HKMODE.HKU, in path, logger_handle);
 
                 //HKLM\SOFTWARE\Evdeza Assist
                 //Main registry HKLM
                 //Inner Registry HKLM\SOFTWARE\Evdeza Assist\Evdeza Assist Remote support
-                hostid = (int)(HKMODE.HKEY_LOCALMACHINE);
                 // Only the inner subkey is removed. The parent key under SOFTWARE is left in
                 // place.
                 path = @"SOFTWARE\Evdeza Assist\Evdeza Assist Remote support";
-                CRegUtils.RegDelSubKeyTree((HKMODE)hostid, in path, logger_handle);
+                CRegUtils.RegDelSubKeyTree(HKMODE.HKLM, in path, logger_handle);
 
                 //remove the HKEY_USERS\HKEY_CURRENT_USER\Software\Classes\zohoassistlaunch if found
                 string uninstall_path = GetCurrentSID(logger_handle) + @"\Software\Classes\zohoassistlaunch";
-                hostid = (int)(HKMODE.HKEY_USERS);
-                CRegUtils.RegDelSubKeyTree((HKMODE)hostid, in uninstall_path, logger_handle);
+                CRegUtils.RegDelSubKeyTree(HKMODE.HKU, in uninstall_path, logger_handle);
             }
             catch (Exception e)
             {
@@ -614,10 +610,9 @@ namespace CSharpUtils.CommonUtils
                 }
                 else
                 {
-                    int hostid = (int)(HKMODE.HKEY_LOCALMACHINE);
                     string path = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\LogonUI\\SessionData\\" + session_id.ToString();
                     string name = "LoggedOnUserSID";
-                    result = CRegUtils.RegReadKey((HKMODE)hostid, in path, in name, Environment.Is64BitOperatingSystem, logger_handle);
+                    result = CRegUtils.RegReadKey(HKMODE.HKLM, in path, in name, Environment.Is64BitOperatingSystem, logger_handle);
                 }
             }
             catch (Exception e)
@@ -689,10 +684,9 @@ namespace CSharpUtils.CommonUtils
                 // folder is read from that user's hive under HKEY_USERS.
                 if (!result.Contains(curr_loggedUsername))
                 {
-                    int hostid = (int)(HKMODE.HKEY_USERS);
                     string path = GetCurrentSID(logger_handle) + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders";
                     string name = "Local AppData";
-                    result = CRegUtils.RegReadKey((HKMODE)hostid, in path, in name, logger_handle);
+                    result = CRegUtils.RegReadKey(HKMODE.HKU, in path, in name, logger_handle);
                 }
             }
             catch (Exception e)

@@ -7,5 +7,5 @@ namespace CSharpUtils.RegUtils
     /// The values run 0 to 3 in declaration order, so reordering the members changes their numeric
     /// values.
     /// </summary>
-    public enum HKMODE : int { HKLM, HKCU, HKCR, HKU, HKEY_USERS = HKU, HKEY_LOCALMACHINE = HKLM, HKCU_ENV = HKU};
+    public enum HKMODE : int { HKLM, HKCU, HKCR, HKU};
 }
