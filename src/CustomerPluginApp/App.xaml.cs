@@ -76,8 +76,7 @@ namespace CustomerPluginApp
 			catch (Exception e)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")),
-									   "InitLogger", 75);
+										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
 			}
@@ -109,8 +108,7 @@ namespace CustomerPluginApp
 			catch (Exception e)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")),
-									   "ProcessCommandLineAndConvertAsDict", 102);
+										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
 			}
@@ -142,8 +140,7 @@ namespace CustomerPluginApp
 			catch (Exception e)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")),
-									   "ProcessCmdLineArgs", 140);
+										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
 			}
@@ -169,8 +166,7 @@ namespace CustomerPluginApp
 			catch (Exception e)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")),
-									   "SetInstallerType", 161);
+										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
 			}
@@ -198,7 +194,7 @@ namespace CustomerPluginApp
 				else
 					rs_working_directory = System.IO.Path.Combine(localappdata_path, @"EvdezaMeeting");
 
-				log.Trace(String.Format("Initialization - logFleDirectoryPath:{0} working_directory:{1} cmdline:{2}",logFleDirectoryPath,working_directory,cmdline), "Application_Startup", 195);
+				log.Trace(String.Format("Initialization - logFleDirectoryPath:{0} working_directory:{1} cmdline:{2}",logFleDirectoryPath,working_directory,cmdline));
 
 				// Runs after InitLogger. A -installer_type argument therefore changes later
 				// decisions but not the log folder that has already been chosen.
@@ -253,7 +249,7 @@ namespace CustomerPluginApp
 						}
 						else
 						{
-							log?.Info("Network not available", "Application_Startup", 253);
+							log?.Info("Network not available");
 						}
 						// Shuts down whether or not the update check ran.
 						Current.Shutdown();
@@ -275,7 +271,7 @@ namespace CustomerPluginApp
 
 						MainWindow mainWindow = new MainWindow();
 
-						log.Info(String.Format("Title:{0}", app_title), "Application_Startup", 277);
+						log.Info(String.Format("Title:{0}", app_title));
 						mainWindow.Title = " " + app_title;
 
 						mainWindow.Icon = BitmapFrame.Create(Application.GetResourceStream(new Uri(@"..\Icons\AssistLogo_white_border_32.ico", UriKind.RelativeOrAbsolute)).Stream);
@@ -284,7 +280,7 @@ namespace CustomerPluginApp
 				}
 				else
 				{
-					log.Info("quitting the current instance", "Application_Startup", 289);
+					log.Info("quitting the current instance");
 					// Also reached when the mutex is held but no matching process was found to
 					// restore.
 					Environment.Exit(0);
@@ -293,8 +289,7 @@ namespace CustomerPluginApp
 			catch (Exception exc)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")),
-									   "Application_Startup", 295);
+										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exc.GetType().ToString(), exc.Message);
 			}
@@ -322,8 +317,7 @@ namespace CustomerPluginApp
 			catch (Exception e)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")),
-									   "GetInfoFromRegistryBasedOnInstallerType", 317);
+										 e.Message, e.ToString(), (e.InnerException != null ? (e.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
 			}
@@ -346,15 +340,15 @@ namespace CustomerPluginApp
 				one_app_mutex = new Mutex(true, @"Global\" + app_name, out result, mutexSecurity);
 				if (result && one_app_mutex != null)
 				{
-					log.Info("Mutex acquired", "CheckForMutex", 337);
+					log.Info("Mutex acquired");
 					result = true;
 				}
 				else
 				{
-					log.Info("Mutex not acquired, proceeding with controlling other state of application", "CheckForMutex", 342);
+					log.Info("Mutex not acquired, proceeding with controlling other state of application");
 					if (app_type.Equals("UPDATE", StringComparison.CurrentCultureIgnoreCase))
 					{
-						log.Info("Already an instance of the app running. So quitting the current instance", "CheckForMutex", 347);
+						log.Info("Already an instance of the app running. So quitting the current instance");
 						Environment.Exit(0);
 					}
 					else if (app_type.Equals("UNINSTALL", StringComparison.CurrentCultureIgnoreCase))
@@ -367,7 +361,7 @@ namespace CustomerPluginApp
 						{
 							if (cp?.Id != curr_vs_proc_id)
 							{
-								log.Info("Already app is open, so killing the previous instance", "CheckForMutex", 367);
+								log.Info("Already app is open, so killing the previous instance");
 								if (SignatureUtils.CheckSubjectNameOfSignature(cp.MainModule.FileName, log))
 								{
 									cp?.Kill();
@@ -386,7 +380,7 @@ namespace CustomerPluginApp
 								IntPtr handle = cp.MainWindowHandle;
 								if (handle != IntPtr.Zero)
 								{
-									log.Info("Already an instance of the app running, Restoring existing instance for user preview", "CheckForMutex", 381);
+									log.Info("Already an instance of the app running, Restoring existing instance for user preview");
 									// 9 is the Win32 SW_RESTORE command, which brings the running
 									// instance's window back before this one exits.
 									ShowWindowAsync(handle, 9);
@@ -394,14 +388,14 @@ namespace CustomerPluginApp
 								}
 								else
 								{
-									log.Info("Handle not available, quitting the current instance", "CheckForMutex", 388);
+									log.Info("Handle not available, quitting the current instance");
 									// The box runs on its own thread so that Join can cap the wait
 									// at 60000 ms. Environment.Exit then ends the process even if
 									// the box is still open.
 									Thread messageBoxThread = new Thread(() => MessageBox.Show("Another instance of the application is already running.", "Evdeza Assist", MessageBoxButton.OK, MessageBoxImage.Error));
 									messageBoxThread.Start();
 									messageBoxThread.Join(60000);
-									log?.Info("quitting current instance", "CheckForMutex", 399);
+									log?.Info("quitting current instance");
 									Environment.Exit(0);
 								}
 							}
@@ -412,8 +406,7 @@ namespace CustomerPluginApp
 			catch (Exception exc)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")),
-									   "CheckForMutex", 411);
+										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")));
 				CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(
 					CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exc.GetType().ToString(), exc.Message);
 			}
@@ -425,7 +418,7 @@ namespace CustomerPluginApp
 		{
 			try
 			{
-				log.Trace("Exiting the app", "OnAppExit", 423);
+				log.Trace("Exiting the app");
 
 				// ReleaseMutex throws if this thread does not own the mutex; the catch only logs
 				// it.
@@ -435,8 +428,7 @@ namespace CustomerPluginApp
 			catch (Exception exc)
 			{
 				log.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}",
-										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")),
-									   "OnAppExit", 430);
+										 exc.Message, exc.ToString(), (exc.InnerException != null ? (exc.InnerException.ToString()) : "NULL")));
 			}
 		}
 	}
