@@ -1,6 +1,3 @@
-using System.Windows;
-using FontAwesome.WPF;
-
 namespace CSharpUtils.ApiList
 {
     /// <summary>

@@ -9,7 +9,6 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading;
-using System.Windows.Documents;
 using CSharpUtils;
 using CSharpUtils.CSLogger;
 using CSharpUtils.ErrorHandler;
