@@ -356,10 +356,10 @@ namespace CustomerPluginApp
 						// When uninstalling, other running copies whose signature passes are
 						// killed and startup goes on. If none is killed, result stays false and
 						// startup exits.
-						int curr_vs_proc_id = System.Diagnostics.Process.GetCurrentProcess().Id;
+						int curr_proc_id = System.Diagnostics.Process.GetCurrentProcess().Id;
 						foreach (System.Diagnostics.Process cp in System.Diagnostics.Process.GetProcessesByName(Assembly.GetExecutingAssembly().GetName().Name))
 						{
-							if (cp?.Id != curr_vs_proc_id)
+							if (cp?.Id != curr_proc_id)
 							{
 								log.Info("Already app is open, so killing the previous instance");
 								if (SignatureUtils.CheckSubjectNameOfSignature(cp.MainModule.FileName, log))
@@ -372,10 +372,10 @@ namespace CustomerPluginApp
 					}
 					else
 					{
-						int curr_vs_proc_id = System.Diagnostics.Process.GetCurrentProcess().Id;
+						int curr_proc_id = System.Diagnostics.Process.GetCurrentProcess().Id;
 						foreach (System.Diagnostics.Process cp in System.Diagnostics.Process.GetProcessesByName(Assembly.GetExecutingAssembly().GetName().Name))
 						{
-							if (cp?.Id != curr_vs_proc_id)
+							if (cp?.Id != curr_proc_id)
 							{
 								IntPtr handle = cp.MainWindowHandle;
 								if (handle != IntPtr.Zero)

@@ -101,12 +101,12 @@ namespace CSharpUtils.HTTPUtils
             {
                 if( exception_msg.Length > 0)
                 {
-                    var arr1 = exception_msg.IndexOf('(');
-                    var arr2 = exception_msg.IndexOf(')');
+                    var open_paren_index = exception_msg.IndexOf('(');
+                    var close_paren_index = exception_msg.IndexOf(')');
                     // Takes the text between the first '(' and the first ')'. "The remote server
                     // returned an error: (404) Not Found." gives 404. With no parentheses both
                     // indexes are -1, Substring throws, and 400 is kept.
-                    status_code = System.Convert.ToInt32( exception_msg.Substring( arr1 + 1, arr2 - arr1 - 1));
+                    status_code = System.Convert.ToInt32( exception_msg.Substring( open_paren_index + 1, close_paren_index - open_paren_index - 1));
                 }
             }
             catch ( Exception e)

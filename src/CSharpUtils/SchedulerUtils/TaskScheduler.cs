@@ -50,8 +50,8 @@ namespace CSharpUtils.SchedulerUtils
                         DaysInterval = 1,
                         Enabled = true
                     };
-                    ExecAction sup_id_action = new ExecAction(executable_path, arguments, null);
-                    Task createdTask = TaskService.Instance.AddTask(task_name, dlytrigger, sup_id_action, null, null, TaskLogonType.InteractiveToken);
+                    ExecAction exec_action = new ExecAction(executable_path, arguments, null);
+                    Task createdTask = TaskService.Instance.AddTask(task_name, dlytrigger, exec_action, null, null, TaskLogonType.InteractiveToken);
 
 				    if(createdTask!=null)
 				    {
